@@ -48,6 +48,39 @@ namespace eWindykator.Dao.Tests
             return id;
         }
 
+        /// <summary>Faktura sprzedazy (GM_FS) wystawiona przez ERP</summary>
+        public static int Invoice(int customerId, string number, DateTime issued, DateTime due, decimal gross, string code = "FV")
+        {
+            int id = NextId();
+            Exec("INSERT INTO GM_FS (ID, KOD, NUMER, DATA_WYSTAWIENIA, DATA_PLATNOSCI, ID_PLATNIKA, ID_ODBIORCY, NAZWA_SKROCONA_PLATNIKA, " +
+                "ID_SPOSOBU_PLATNOSCI, NAZWA_SPOSOBU_PLATNOSCI, PLN_WARTOSC_NETTO, PLN_KWOTA_VAT, PLN_WARTOSC_BRUTTO) " +
+                "VALUES (@P0, @P1, @P2, @P3, @P4, @P5, @P5, @P6, 1, 'Przelew', @P7, @P8, @P9)",
+                id, code, number, issued, due, customerId, number, Math.Round(gross / 1.23m, 2), gross - Math.Round(gross / 1.23m, 2), gross);
+            return id;
+        }
+
+        /// <summary>Dokument ksiegowy faktury (rodzaj 4) i jej naleznosc; zwraca ID rozrachunku</summary>
+        public static int Settlement(int invoiceId, int customerId, DateTime due, decimal amount, int docKind = 4, string state = "Z")
+        {
+            int docId = NextId();
+            int id = NextId();
+            Exec("INSERT INTO R3_ACCOUNT_DOCUMENTS (ID, DOC_ID, DOC_KIND_ID, ACCOUNT_CODE, ACCOUNT_DOC_STATE, DOCUMENT_DATE, DOCUMENT_NUMBER) " +
+                "VALUES (@P0, @P1, @P2, 'FS', @P3, @P4, @P5)", docId, invoiceId, docKind, state, due.AddDays(-14), "DK/" + invoiceId);
+            Exec("INSERT INTO R3_SETTLEMENT (ID, ACCOUNT_DOC_ID, CONTACT_ID, SETTLE_TYPE, PAYMENT_DATE, CURRENCY_CODE, AMOUNT_PLN, AMOUNT_CURR) " +
+                "VALUES (@P0, @P1, @P2, 'N', @P3, 'PLN', @P4, @P4)", id, docId, customerId, due, amount);
+            return id;
+        }
+
+        /// <summary>Wplata (zobowiazanie) rozliczona z naleznoscia</summary>
+        public static void Payment(int settlementId, int customerId, decimal amount)
+        {
+            int id = NextId();
+            Exec("INSERT INTO R3_SETTLEMENT (ID, CONTACT_ID, SETTLE_TYPE, IS_PAYMENT, CURRENCY_CODE, AMOUNT_PLN, AMOUNT_CURR) " +
+                "VALUES (@P0, @P1, 'Z', 1, 'PLN', @P2, @P2)", id, customerId, amount);
+            Exec("INSERT INTO R3_SETTLE_PAYMENT (SETTLE_NAL_ID, SETTLE_ZOB_ID, AMOUNT_PLN, AMOUNT_CURR) VALUES (@P0, @P1, @P2, @P2)",
+                settlementId, id, amount);
+        }
+
         /// <summary>Niepowtarzalna nazwa do filtrow po slowie kluczowym</summary>
         public static string Name(string prefix)
         {
