@@ -53,12 +53,12 @@ namespace eWindykator.Dao
                 //data od
                 if (fromDate != DateTime.MinValue)
                 {
-                    fdf = string.Format(" AND S.PAYMENT_DATE >= '{0}' ", fromDate.ToString("yyyy-MM-dd 00:00:00"));
+                    fdf = string.Format(" AND S.PAYMENT_DATE >= '{0}' ", fromDate.ToString("yyyy-MM-dd"));
                 }
                 //data do
                 if (toDate != DateTime.MinValue)
                 {
-                    fdt = string.Format(" AND S.PAYMENT_DATE <= '{0}' ", toDate.ToString("yyyy-MM-dd 23:59:59"));
+                    fdt = string.Format(" AND S.PAYMENT_DATE <= '{0}' ", toDate.ToString("yyyy-MM-dd"));
                 }
                 //filtr po kontrahencie
                 if (customerId != -1)
@@ -324,12 +324,12 @@ namespace eWindykator.Dao
                 //data od
                 if (fromDate != DateTime.MinValue)
                 {
-                    fdf = string.Format(" AND A.DOCUMENT_DATE >= '{0}' ", fromDate.ToString("yyyy-MM-dd 00:00:00"));
+                    fdf = string.Format(" AND A.DOCUMENT_DATE >= '{0}' ", fromDate.ToString("yyyy-MM-dd"));
                 }
                 //data do
                 if (toDate != DateTime.MinValue)
                 {
-                    fdt = string.Format(" AND A.DOCUMENT_DATE <= '{0}' ", toDate.ToString("yyyy-MM-dd 23:59:59"));
+                    fdt = string.Format(" AND A.DOCUMENT_DATE <= '{0}' ", toDate.ToString("yyyy-MM-dd"));
                 }
                 //filtr po kontrahencie
                 if (customerId != -1)
