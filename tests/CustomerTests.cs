@@ -15,11 +15,6 @@ namespace eWindykator.Dao.Tests
                 "Prosta", "2", "10", "00-001", "Warszawa", "Polska", phone, fax, email, "test");
         }
 
-        private int[] Ids(DataTable dt)
-        {
-            return dt.Rows.Cast<DataRow>().Select(r => Convert.ToInt32(r["ID"])).ToArray();
-        }
-
         private DataTable Find(string keyword, int groupId = -1, bool archival = false, int canvasser = -1, bool purchaser = false, bool deliverer = false)
         {
             return dao.GetCustomers(null, "C.SHORT_NAME", keyword, groupId, archival, canvasser, purchaser, deliverer, true, true);
@@ -52,12 +47,12 @@ namespace eWindykator.Dao.Tests
             Db.Exec("UPDATE R3_CONTACTS SET PURCHASER = 0 WHERE ID = @P0", deliverer);
             Db.Exec("UPDATE GM_KONTRAHENCI SET AKWIZYTORD = @P0 WHERE IDK = @P1", canvasser, inGroup);
 
-            Assert.Equal(new[] { inGroup }, Ids(Find(name, groupId: group)));
-            Assert.DoesNotContain(archival, Ids(Find(name)));
-            Assert.Contains(archival, Ids(Find(name, archival: true)));
-            Assert.Equal(new[] { inGroup }, Ids(Find(name, canvasser: canvasser)));
-            Assert.Equal(new[] { deliverer }, Ids(Find(name, deliverer: true)));
-            Assert.DoesNotContain(deliverer, Ids(Find(name, purchaser: true)));
+            Assert.Equal(new[] { inGroup }, Db.Ids(Find(name, groupId: group)));
+            Assert.DoesNotContain(archival, Db.Ids(Find(name)));
+            Assert.Contains(archival, Db.Ids(Find(name, archival: true)));
+            Assert.Equal(new[] { inGroup }, Db.Ids(Find(name, canvasser: canvasser)));
+            Assert.Equal(new[] { deliverer }, Db.Ids(Find(name, deliverer: true)));
+            Assert.DoesNotContain(deliverer, Db.Ids(Find(name, purchaser: true)));
             Assert.Equal(3, Find(name, purchaser: true, deliverer: true).Rows.Count);
         }
 
@@ -72,7 +67,7 @@ namespace eWindykator.Dao.Tests
             Db.Exec("INSERT INTO R3_CONTACT_PHONES (ID, CONTACT_ID, TYPE_ID, NUMBER) VALUES (GEN_ID(R3_CONTACT_PHONES_ID_GEN, 1), @P0, 1, '602')", member);
 
             DataTable sm = dao.GetCustomers(null, "C.SHORT_NAME", name, extGroup, false, -1, false, false, false, false, true, false);
-            Assert.Equal(new[] { member }, Ids(sm));
+            Assert.Equal(new[] { member }, Db.Ids(sm));
 
             foreach (DataTable dt in new[] { dao.GetCustomers(null, new[] { extGroup }, 1), dao.GetCustomerPhones(null, new[] { extGroup }, 1) })
             {
@@ -202,7 +197,7 @@ namespace eWindykator.Dao.Tests
             int archival = Db.Customer(name + "-arch", ", CANVASSER, ARCHIWALNY", ", 1, 1");
             int plain = Db.Customer(name + "-zwykly");
 
-            int[] ids = Ids(dao.GetCanvassers(null));
+            int[] ids = Db.Ids(dao.GetCanvassers(null));
             Assert.Contains(active, ids);
             Assert.DoesNotContain(archival, ids);
             Assert.DoesNotContain(plain, ids);

@@ -1,5 +1,7 @@
 using System;
 using System.Configuration;
+using System.Data;
+using System.Linq;
 using FirebirdSql.Data.FirebirdClient;
 using Xunit;
 
@@ -79,6 +81,12 @@ namespace eWindykator.Dao.Tests
                 "VALUES (@P0, @P1, 'Z', 1, 'PLN', @P2, @P2)", id, customerId, amount);
             Exec("INSERT INTO R3_SETTLE_PAYMENT (SETTLE_NAL_ID, SETTLE_ZOB_ID, AMOUNT_PLN, AMOUNT_CURR) VALUES (@P0, @P1, @P2, @P2)",
                 settlementId, id, amount);
+        }
+
+        /// <summary>Kolumna ID wierszy wyniku, w ich kolejnosci</summary>
+        public static int[] Ids(DataTable dt)
+        {
+            return dt.Rows.Cast<DataRow>().Select(r => Convert.ToInt32(r["ID"])).ToArray();
         }
 
         /// <summary>Niepowtarzalna nazwa do filtrow po slowie kluczowym</summary>

@@ -24,11 +24,6 @@ namespace eWindykator.Dao.Tests
             return dao.GetUnpaidInvoices(null, "F.NUMER", "", from, to, customer, codes, canvasser, ignoreArchival, fzl);
         }
 
-        private static int[] Ids(DataTable dt)
-        {
-            return dt.Rows.Cast<DataRow>().Select(r => Convert.ToInt32(r["ID"])).ToArray();
-        }
-
         [Fact]
         public void F1_UnpaidSalesInvoicesWithTheAmountLeft()
         {
@@ -54,8 +49,8 @@ namespace eWindykator.Dao.Tests
             int fv = Invoice(customer, name + "/1", 100m, 0m);
             int fvk = Invoice(customer, name + "/2", 100m, 0m, "FVK");
 
-            Assert.Equal(new[] { fv, fvk }.OrderBy(i => i), Ids(Unpaid(customer)).OrderBy(i => i));
-            Assert.Equal(new[] { fvk }, Ids(Unpaid(customer, new[] { "FVK" })));
+            Assert.Equal(new[] { fv, fvk }.OrderBy(i => i), Db.Ids(Unpaid(customer)).OrderBy(i => i));
+            Assert.Equal(new[] { fvk }, Db.Ids(Unpaid(customer, new[] { "FVK" })));
             Assert.Equal(2, Unpaid(customer, canvasser: canvasser).Rows.Count);
             Assert.Empty(Unpaid(customer, canvasser: customer).Rows);
             Assert.Equal(2, Unpaid(customer, from: Due, to: Due).Rows.Count);
@@ -75,7 +70,7 @@ namespace eWindykator.Dao.Tests
                 advance, name + "/Z", Due, customer);
             Db.Settlement(advance, customer, Due, 300m, 17);
 
-            Assert.Equal(new[] { archival }, Ids(Unpaid(customer)));
+            Assert.Equal(new[] { archival }, Db.Ids(Unpaid(customer)));
             Assert.Empty(Unpaid(customer, ignoreArchival: true).Rows);
             DataRow fzl = Unpaid(customer, ignoreArchival: true, fzl: true).Rows.Cast<DataRow>().Single();
             Assert.Equal(advance, Convert.ToInt32(fzl["ID"]));
@@ -154,10 +149,10 @@ namespace eWindykator.Dao.Tests
             Db.Invoice(small, name + "/4", new DateTime(2026, 5, 15), new DateTime(2026, 5, 29), 123m);
 
             DataTable dt = dao.GetCustomersSales(null, "C.SHORT_NAME", name, new DateTime(2026, 5, 1), new DateTime(2026, 5, 31), 0m);
-            Assert.Equal(new[] { big, small }, Ids(dt));
+            Assert.Equal(new[] { big, small }, Db.Ids(dt));
             Assert.Equal(2000m, Convert.ToDecimal(dt.Rows[0]["SALE_AMOUNT_NETTO"]));
 
-            Assert.Equal(new[] { big }, Ids(dao.GetCustomersSales(null, "C.SHORT_NAME", name, new DateTime(2026, 5, 1), new DateTime(2026, 5, 31), 100.5m)));
+            Assert.Equal(new[] { big }, Db.Ids(dao.GetCustomersSales(null, "C.SHORT_NAME", name, new DateTime(2026, 5, 1), new DateTime(2026, 5, 31), 100.5m)));
         }
     }
 }

@@ -14,9 +14,9 @@ namespace eWindykator.Dao.Tests
             return Convert.ToInt32(dt.Rows.Cast<DataRow>().Single()["ID"]);
         }
 
-        private static int[] Ids(DataTable dt, string column = "ID")
+        private static int[] Ids(DataTable dt)
         {
-            return dt.Rows.Cast<DataRow>().Select(r => Convert.ToInt32(r[column])).OrderBy(i => i).ToArray();
+            return Db.Ids(dt).OrderBy(i => i).ToArray();
         }
 
         private int Template(string name, int channel = 1, bool archival = false)
