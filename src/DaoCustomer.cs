@@ -792,6 +792,13 @@ namespace eWindykator.Dao
                 sqlParametersCustomer.Add("@C_IDENT", userName);
                 Helpers.ExecuteSql(this, sqlStatement, sqlParametersCustomer);
 
+                // tworze wpis na GM_KONTRAHENCI (akwizytor i sposob zaplaty)
+                sqlParametersCustomer = new SortedList();
+                sqlParametersCustomer.Add("@IDK", custId);
+                sqlParametersCustomer.Add("@AKWIZYTORD", canvasserId != -1 ? (object)canvasserId : DBNull.Value);
+                sqlParametersCustomer.Add("@SPOSOB_ZAP", paymentKindId != -1 ? (object)paymentKindId : DBNull.Value);
+                Helpers.ExecuteSql(this, "INSERT INTO GM_KONTRAHENCI (IDK, AKWIZYTORD, SPOSOB_ZAP) VALUES (@IDK, @AKWIZYTORD, @SPOSOB_ZAP)", sqlParametersCustomer);
+
                 // tworze wpis na R3_CONTACTS_FIRMS
                 dt = Helpers.ExecuteSqlDT(this, "SELECT GEN_ID(R3_CONTACTS_FIRMS_ID_GEN, 1) FROM rdb$database;");
                 if (dt.Rows.Count > 0)

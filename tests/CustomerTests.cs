@@ -9,9 +9,9 @@ namespace eWindykator.Dao.Tests
     {
         private readonly DaoCustomer dao = new DaoCustomer();
 
-        private int Insert(string name, string phone = "", string fax = "", string email = "")
+        private int Insert(string name, string phone = "", string fax = "", string email = "", int canvasser = -1, int paymentKind = -1)
         {
-            return dao.InsertCustomer(null, name, name + " S.A.", "5250000000", "010000000", "PLN", "PL", 0, -1, -1,
+            return dao.InsertCustomer(null, name, name + " S.A.", "5250000000", "010000000", "PLN", "PL", 0, canvasser, paymentKind,
                 "Prosta", "2", "10", "00-001", "Warszawa", "Polska", phone, fax, email, "test");
         }
 
@@ -140,15 +140,24 @@ namespace eWindykator.Dao.Tests
         public void C5_InsertCustomer()
         {
             string name = Db.Name("C5");
-            int id = Insert(name, "601", "", "c5@firma.pl");
+            int canvasser = Db.Customer(name + "-akw", ", CANVASSER", ", 1"), paymentKind = Db.NextId();
+            Db.Exec("INSERT INTO GM_SPOSOBY_ZAP (ID, NAZWA) VALUES (@P0, 'Przelew')", paymentKind);
+            int id = Insert(name, "601", "", "c5@firma.pl", canvasser, paymentKind);
 
+            Assert.Equal(new[] { id }, Db.Ids(Find(name, canvasser: canvasser)));
             DataRow card = dao.GetCustomerDetails(null, id);
             Assert.Equal(name, card["SHORT_NAME"]);
+            Assert.Equal(canvasser, card["AKWIZYTORD"]);
+            Assert.Equal(paymentKind, card["SPOSOB_ZAP"]);
             Assert.Equal("010000000", card["REGON"]);
             Assert.Equal("Prosta", card["STREET"]);
             Assert.Equal(dao.GetFirstCustomerAddress(null, id)["ID"], card["ADDRESS_ID"]);
             Assert.Single(dao.GetCustomerPhones(null, id).Rows);
             Assert.Equal("c5@firma.pl", dao.GetDefaultCustomerEmail(null, id)["ADDRESS"]);
+
+            card = dao.GetCustomerDetails(null, Insert(name + "-bez"));
+            Assert.Equal(DBNull.Value, card["AKWIZYTORD"]);
+            Assert.Equal(DBNull.Value, card["SPOSOB_ZAP"]);
         }
 
         private void Update(int id, string phone, string fax, string email)
