@@ -117,7 +117,7 @@ namespace eWindykator.Dao
             
             try
             {
-                string inGroup = "";
+                string inGroup = "-1,";
                 foreach (int i in extGroupIds)
                     inGroup += i.ToString() + ",";
                 inGroup = inGroup.TrimEnd(',');
@@ -617,7 +617,7 @@ namespace eWindykator.Dao
 
             try
             {
-                string inGroup="";
+                string inGroup="-1,";
                 foreach (int i in customerExtGroupIds)
                     inGroup += i.ToString() + ",";
                 inGroup = inGroup.TrimEnd(',');
@@ -952,6 +952,11 @@ namespace eWindykator.Dao
                 }
 
             }
+            catch
+            {
+                if (trans == null) base.RollbackTransaction();
+                throw;
+            }
             finally
             {
                 if (trans == null)
@@ -1222,6 +1227,11 @@ namespace eWindykator.Dao
                     }
                 }
 
+            }
+            catch
+            {
+                if (trans == null) base.RollbackTransaction();
+                throw;
             }
             finally
             {

@@ -512,6 +512,11 @@ namespace eWindykator.Dao
         }
 
       }
+      catch
+      {
+        if (trans == null) this.RollbackTransaction();
+        throw;
+      }
       finally
       {
         if (trans == null) //if instance transaction

@@ -543,7 +543,7 @@ HAVING
 
                     if (total > maxkred)
                         msg += string.Format("Przekroczono limit kredytu o {0} PLN (limit: {1} PLN){2}", (total - maxkred), maxkred, Environment.NewLine);
-                    if (overdue > 0.0m)
+                    if (overdue > maxkred_przeterm)
                         msg += string.Format("Przeterminowane faktury o wartości {0} PLN{1}", overdue, Environment.NewLine);
 
                 }

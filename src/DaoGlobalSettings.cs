@@ -160,6 +160,7 @@ namespace eWindykator.Dao
             catch
             {
                 RollbackTransaction();
+                throw;
             }
             finally
             {
@@ -190,6 +191,7 @@ namespace eWindykator.Dao
             catch
             {
                 RollbackTransaction();                
+                throw;
             }
             finally 
             {
@@ -221,6 +223,7 @@ namespace eWindykator.Dao
             catch
             {
                 RollbackTransaction();
+                throw;
             }
             finally
             {

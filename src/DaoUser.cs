@@ -599,7 +599,7 @@ namespace eWindykator.Dao
 
             try
             {
-                string tsql = String.Format(@"SELECT R.ID FROM EW_ROLE R WHERE UPPER(NAZWA) LIKE '{0}' AND ID <> {1}", name.Replace("'", "''").ToUpper(), id);
+                string tsql = String.Format(@"SELECT R.ID FROM EW_ROLE R WHERE UPPER(NAZWA) = '{0}' AND ID <> {1}", name.Replace("'", "''").ToUpper(), id);
                 DataTable dt = Helpers.ExecuteSqlDT(this, tsql);
                 if (dt.Rows.Count > 0) return true;
                 else return false;
@@ -680,6 +680,11 @@ namespace eWindykator.Dao
 
                 return id;
             }
+            catch
+            {
+                if (trans == null) RollbackTransaction();
+                throw;
+            }
             finally
             {
                 if (trans == null)
@@ -737,6 +742,11 @@ namespace eWindykator.Dao
                 }
 
                 return id;
+            }
+            catch
+            {
+                if (trans == null) RollbackTransaction();
+                throw;
             }
             finally
             {
@@ -813,6 +823,11 @@ namespace eWindykator.Dao
 
                 return id;
             }
+            catch
+            {
+                if (trans == null) RollbackTransaction();
+                throw;
+            }
             finally
             {
                 if (trans == null)
@@ -859,6 +874,11 @@ namespace eWindykator.Dao
                 }
 
                 return id;
+            }
+            catch
+            {
+                if (trans == null) RollbackTransaction();
+                throw;
             }
             finally
             {

@@ -247,6 +247,11 @@ namespace eWindykator.Dao
                     eWindykator.Dao.Common.Helpers.ExecuteSql(this, sqlQuery, parms);
                 }
             }
+            catch
+            {
+                if (trans == null) this.RollbackTransaction();
+                throw;
+            }
             finally
             {
                 if (trans == null)

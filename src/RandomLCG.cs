@@ -38,7 +38,7 @@ namespace eWindykator.Dao
 
             A = (long)1103515245;
             C = 12345;
-            X = seed;
+            X = ((seed % M) + M) % M; // ujemne ziarno sprowadzone do [0, M)
         }
 
         public int Next(long min, long max)

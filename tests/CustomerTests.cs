@@ -1,6 +1,7 @@
 using System;
 using System.Data;
 using System.Linq;
+using FirebirdSql.Data.FirebirdClient;
 using Xunit;
 
 namespace eWindykator.Dao.Tests
@@ -158,6 +159,10 @@ namespace eWindykator.Dao.Tests
             card = dao.GetCustomerDetails(null, Insert(name + "-bez"));
             Assert.Equal(DBNull.Value, card["AKWIZYTORD"]);
             Assert.Equal(DBNull.Value, card["SPOSOB_ZAP"]);
+
+            // e-mail dluzszy niz kolumna: nie zostaje nic z kontrahenta
+            Assert.ThrowsAny<FbException>(() => Insert(name + "-blad", "601", "", new string('a', 250) + "@firma.pl"));
+            Assert.Empty(Find(name + "-blad").Rows);
         }
 
         private void Update(int id, string phone, string fax, string email)
@@ -196,6 +201,11 @@ namespace eWindykator.Dao.Tests
             Update(id, "", "", "inny@firma.pl");
             Assert.Null(Number(id, 2));
             Assert.Equal("inny@firma.pl", dao.GetCustomerEmails(null, id, 4).Rows.Cast<DataRow>().Single()["ADDRESS"]);
+
+            // e-mail dluzszy niz kolumna: telefon zapisany przed nim tez sie wycofuje
+            Assert.ThrowsAny<FbException>(() => Update(id, "644", "", new string('a', 250) + "@firma.pl"));
+            Assert.Null(Number(id, 1));
+            Assert.Equal("inny@firma.pl", dao.GetDefaultCustomerEmail(null, id)["ADDRESS"]);
         }
 
         [Fact]

@@ -1,6 +1,7 @@
 using System;
 using System.Data;
 using System.Linq;
+using FirebirdSql.Data.FirebirdClient;
 using Xunit;
 
 namespace eWindykator.Dao.Tests
@@ -90,6 +91,10 @@ namespace eWindykator.Dao.Tests
             Assert.Equal(2, log.Length);
             Assert.Contains(log, r => r["STATUS"].ToString().TrimEnd() == "Błąd wysyłki" && (string)r["BLAD"] == "Skrzynka pełna");
             Assert.Contains(log, r => r["STATUS"].ToString().TrimEnd() == "Wysłane" && r["BLAD"] == DBNull.Value);
+
+            // blad dluzszy niz kolumna dziennika: status zostaje, jak byl
+            Assert.ThrowsAny<FbException>(() => dao.SetDispatchItemStatus(null, id, 3, false, null, new string('x', 4001)));
+            Assert.Equal("Wysłane", dao.GetDispatchItem(null, id)["STATUS"].ToString().TrimEnd());
         }
     }
 }

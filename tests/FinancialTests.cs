@@ -135,6 +135,11 @@ namespace eWindykator.Dao.Tests
             Assert.Matches(@"^Przeterminowane faktury o wartości 700[.,]?0* PLN\r?\n$", msg);
             new DaoCustomer().InsertOrUpdateExtraData(null, overdue, 20, "", "");
             Assert.True(dao.CustormerFinancialVerify(null, overdue, out msg));
+
+            // przeterminowane w granicach limitu kredytu przeterminowanego
+            new DaoCustomer().InsertOrUpdateExtraData(null, overdue, 19, "", "");
+            Db.Exec("UPDATE GM_KONTRAHENCI SET MAXKRED_PRZETERM = 700 WHERE IDK = @P0", overdue);
+            Assert.True(dao.CustormerFinancialVerify(null, overdue, out msg));
         }
 
         [Fact]

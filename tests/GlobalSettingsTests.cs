@@ -1,4 +1,5 @@
 using System.Data;
+using FirebirdSql.Data.FirebirdClient;
 using Xunit;
 
 namespace eWindykator.Dao.Tests
@@ -36,11 +37,13 @@ namespace eWindykator.Dao.Tests
         }
 
         [Fact]
-        public void S1_SecondInsertOfTheSameNameChangesNothing()
+        public void S1_FailedSaveThrowsAndChangesNothing()
         {
             string name = Db.Name("S1-dup");
             dao.InsertSettingItem(name, "pierwsza");
-            dao.InsertSettingItem(name, "druga");
+            Assert.ThrowsAny<FbException>(() => dao.InsertSettingItem(name, "druga"));
+            Assert.ThrowsAny<FbException>(() => dao.UpdateSettingItem(name, new string('x', 4001)));
+            Assert.ThrowsAny<FbException>(() => dao.InsertOrUpdateSettingItem(name, new string('x', 4001)));
             Assert.Equal("pierwsza", dao.GetSettingItemDb(null, name));
             Assert.Single(dao.GetSettings(null).Select("PARAM_NAME = '" + name + "'"));
         }

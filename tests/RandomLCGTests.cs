@@ -25,6 +25,10 @@ namespace eWindykator.Dao.Tests
                 int v = r.Next(-5, 5);
                 Assert.InRange(v, -5, 5);
             }
+
+            r = new RandomLCG(-7);
+            for (int i = 0; i < 1000; i++)
+                Assert.InRange(r.Next(-5, 5), -5, 5);
         }
     }
 }

@@ -36,6 +36,13 @@ namespace eWindykator.Dao.Tests
             return Convert.ToInt32(dt.Rows.Cast<DataRow>().Single(r => Convert.ToInt32(r["ID"]) == perm)[column]);
         }
 
+        /// <summary>Tabela z ekranu, w ktorej uprawnienie perm zostalo bez wartosci</summary>
+        private static DataTable Unset(DataTable dt, string column, int perm)
+        {
+            dt.Rows.Cast<DataRow>().Single(r => Convert.ToInt32(r["ID"]) == perm)[column] = DBNull.Value;
+            return dt;
+        }
+
         private int InsertUser(string login, int status, int[] roles)
         {
             return dao.InsertUser(null, -1, -1, login, login.ToUpper(), status, "tajne", roles, dao.GetUserPermissions(null, -1, new int[0]), "admin");
@@ -125,6 +132,22 @@ namespace eWindykator.Dao.Tests
         }
 
         [Fact]
+        public void U3_FailedInsertOrUpdateOfUserChangesNothing()
+        {
+            string login = Db.Name("u3b");
+            int[] perms = Permissions();
+            int role = dao.InsertRole(null, Db.Name("Rola"), dao.GetRolePermissions(null, -1));
+            DataTable grid = Unset(Grid(dao.GetUserPermissions(null, -1, new int[0]), "UPR_UZYTKOWNIKA", perms, 1, 1, 1), "UPR_UZYTKOWNIKA", perms[2]);
+            Assert.Throws<InvalidCastException>(() => dao.InsertUser(null, -1, -1, login, "Ewa", 1, "tajne", new[] { role }, grid, "admin"));
+            Assert.False(dao.UserExists(null, login));
+
+            int id = InsertUser(login, 1, new[] { role });
+            Assert.Throws<InvalidCastException>(() => dao.UpdateUser(null, id, -1, -1, "Ewa Nowak", 1, "nowe", new int[0], grid, "kierownik"));
+            Assert.Equal(id, dao.Login(null, login, "tajne"));
+            Assert.Single(dao.GetUserRoles(null, id).Rows);
+        }
+
+        [Fact]
         public void U4_ManageRolesAndPermissions()
         {
             int[] perms = Permissions();
@@ -140,6 +163,21 @@ namespace eWindykator.Dao.Tests
             Assert.False(dao.RoleExists(null, role, name));
             Assert.True(dao.RoleExists(null, -1, name.ToLower()));
             Assert.False(dao.RoleExists(null, -1, name + "x"));
+        }
+
+        [Fact]
+        public void U4_FailedInsertOrUpdateOfRoleChangesNothing()
+        {
+            int[] perms = Permissions();
+            string name = Db.Name("Rola");
+            DataTable grid = Unset(Grid(dao.GetRolePermissions(null, -1), "UPR_ROLI", perms, 1, 1, 1), "UPR_ROLI", perms[2]);
+            Assert.Throws<InvalidCastException>(() => dao.InsertRole(null, name, grid));
+            Assert.False(dao.RoleExists(null, -1, name));
+
+            int role = dao.InsertRole(null, name, Grid(dao.GetRolePermissions(null, -1), "UPR_ROLI", perms, 1, 0, 0));
+            Assert.Throws<InvalidCastException>(() => dao.UpdateRole(null, role, grid));
+            DataTable rolePerms = dao.GetRolePermissions(null, role);
+            Assert.Equal(new[] { 1, 0, 0 }, perms.Select(p => Value(rolePerms, p, "UPR_ROLI")));
         }
 
         [Fact]

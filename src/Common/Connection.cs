@@ -33,14 +33,18 @@ namespace eWindykator.Dao.Common
             SqlTran = SqlConn.BeginTransaction(options);
         }
 
+        /// <summary>
+        /// Zatwierdza biezaca transakcje; po RollbackTransaction nie ma juz czego zatwierdzac
+        /// </summary>
         public void CommitTransaction()
         {
-            SqlTran.Commit();
+            if (SqlTran != null) SqlTran.Commit();
         }
 
         public void RollbackTransaction()
         {
             SqlTran.Rollback();
+            SqlTran = null;
         }
 
         public void Close()
