@@ -96,7 +96,7 @@ namespace eWindykator.Dao
                         WHERE
                             F.ID = {0}; ", id);
 
-                return Common.Helpers.ExecuteSqlDr(this, SQL);
+                return Helpers.ExecuteSqlDr(this, SQL);
             }
             finally
             {
@@ -170,7 +170,7 @@ namespace eWindykator.Dao
                         WHERE
                             K.ID = {0}; ", id);
 
-                return Common.Helpers.ExecuteSqlDr(this, SQL);
+                return Helpers.ExecuteSqlDr(this, SQL);
             }
             finally
             {
@@ -225,7 +225,7 @@ namespace eWindykator.Dao
                         WHERE
                             FP.ID_GLOWKI = {0}; ", invoiceId);
 
-                return Common.Helpers.ExecuteSqlDT(this, SQL);
+                return Helpers.ExecuteSqlDT(this, SQL);
             }
             finally
             {
@@ -281,7 +281,7 @@ namespace eWindykator.Dao
                     ORDER BY
                         P.DATA_PLATNOSCI", invoiceId);
 
-                return Common.Helpers.ExecuteSqlDT(this, SQL);
+                return Helpers.ExecuteSqlDT(this, SQL);
             }
             finally
             {
@@ -342,7 +342,7 @@ namespace eWindykator.Dao
                         WHERE
                             KP.ID_GLOWKI = {0}; ", invoiceId);
 
-                return Common.Helpers.ExecuteSqlDT(this, SQL);
+                return Helpers.ExecuteSqlDT(this, SQL);
             }
             finally
             {
@@ -385,7 +385,7 @@ namespace eWindykator.Dao
                         WHERE
                             ID_FS = {0} AND TYP = 6 ", invoiceId);
 
-                return Common.Helpers.ExecuteSqlDT(this, SQL);
+                return Helpers.ExecuteSqlDT(this, SQL);
             }
             finally
             {
@@ -430,7 +430,7 @@ namespace eWindykator.Dao
                         WHERE
                             ID_KS = {0} {1} ", invoiceId, EXTRA);
 
-                return Common.Helpers.ExecuteSqlDT(this, SQL);
+                return Helpers.ExecuteSqlDT(this, SQL);
             }
             finally
             {

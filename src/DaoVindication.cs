@@ -58,7 +58,7 @@ namespace eWindykator.Dao
                     "FROM EW_PROCEDURY_WYSYLKI P " +
                     "WHERE 1=1 {0} {1} ORDER BY P.NAZWA ", sqlWhere, sqlOR);
 
-                return eWindykator.Dao.Common.Helpers.ExecuteSqlDT(this, sqlQuery);
+                return Helpers.ExecuteSqlDT(this, sqlQuery);
             }
             finally
             {
@@ -99,7 +99,7 @@ namespace eWindykator.Dao
                     "P.ARCHIWALNY " +
                     "FROM EW_PROCEDURY_WYSYLKI P WHERE P.ID = {0} ", id);
 
-                return eWindykator.Dao.Common.Helpers.ExecuteSqlDr(this, sqlQuery);
+                return Helpers.ExecuteSqlDr(this, sqlQuery);
             }
             finally
             {
@@ -138,7 +138,7 @@ namespace eWindykator.Dao
                 parms.Add("@ARCHIWALNY", archival ? 1 : 0);
                 parms.Add("@UTWORZYL", creator);
 
-                eWindykator.Dao.Common.Helpers.ExecuteSql(this, sqlQuery, parms);
+                Helpers.ExecuteSql(this, sqlQuery, parms);
             }
             finally
             {
@@ -183,7 +183,7 @@ namespace eWindykator.Dao
                 parms.Add("@ARCHIWALNY", archival ? 1 : 0);
                 parms.Add("@ZMIENIL", modifier);
 
-                eWindykator.Dao.Common.Helpers.ExecuteSql(this, sqlQuery, parms);
+                Helpers.ExecuteSql(this, sqlQuery, parms);
             }
             finally
             {
@@ -231,7 +231,7 @@ namespace eWindykator.Dao
                 else if (status == 2)
                     parms.Add("@DATA_WYSLANIA", DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss"));
 
-                eWindykator.Dao.Common.Helpers.ExecuteSql(this, sqlQuery, parms);
+                Helpers.ExecuteSql(this, sqlQuery, parms);
 
                 if (status == 3)
                 {
@@ -244,7 +244,7 @@ namespace eWindykator.Dao
                     parms.Add("@BLAD", errorMessage);
                     parms.Add("@STOS_BLEDU", errorStackTrace);
 
-                    eWindykator.Dao.Common.Helpers.ExecuteSql(this, sqlQuery, parms);
+                    Helpers.ExecuteSql(this, sqlQuery, parms);
                 }
             }
             catch
@@ -315,7 +315,7 @@ namespace eWindykator.Dao
                     " JOIN EW_PROCEDURY_WYSYLKI P ON P.ID = PS.ID_PROCEDURY_WYSYLKI " +
                     "WHERE 1=1 {0} {1} ORDER BY PS.NAZWA ", sqlWhere, sqlOR);
 
-                return eWindykator.Dao.Common.Helpers.ExecuteSqlDT(this, sqlQuery);
+                return Helpers.ExecuteSqlDT(this, sqlQuery);
             }
             finally
             {
@@ -368,7 +368,7 @@ namespace eWindykator.Dao
                     " JOIN EW_SZABLONY_MONITOW SM ON SM.ID = PS.ID_SZABLONU " +
                     "WHERE PS.ID = {0} ", id);
 
-                return eWindykator.Dao.Common.Helpers.ExecuteSqlDr(this, sqlQuery);
+                return Helpers.ExecuteSqlDr(this, sqlQuery);
             }
             finally
             {
@@ -417,7 +417,7 @@ namespace eWindykator.Dao
                 parms.Add("@ARCHIWALNY", archival ? 1 : 0);
                 parms.Add("@UTWORZYL", creator);
 
-                eWindykator.Dao.Common.Helpers.ExecuteSql(this, sqlQuery, parms);
+                Helpers.ExecuteSql(this, sqlQuery, parms);
             }
             finally
             {
@@ -477,7 +477,7 @@ namespace eWindykator.Dao
                 parms.Add("@ARCHIWALNY", archival ? 1 : 0);
                 parms.Add("@ZMIENIL", modifier);
 
-                eWindykator.Dao.Common.Helpers.ExecuteSql(this, sqlQuery, parms);
+                Helpers.ExecuteSql(this, sqlQuery, parms);
             }
             finally
             {
@@ -539,7 +539,7 @@ namespace eWindykator.Dao
                     "FROM EW_SZABLONY_MONITOW S " +
                     "WHERE 1=1 {0} {1} {2} ORDER BY S.NAZWA ", sqlWhere, sqlOR, sqlKCWysl);
 
-                return eWindykator.Dao.Common.Helpers.ExecuteSqlDT(this, sqlQuery);
+                return Helpers.ExecuteSqlDT(this, sqlQuery);
             }
             finally
             {
@@ -584,7 +584,7 @@ namespace eWindykator.Dao
                     "FROM EW_SZABLONY_MONITOW S " +
                     "WHERE S.ID = {0} ", id);
 
-                return eWindykator.Dao.Common.Helpers.ExecuteSqlDr(this, sqlQuery);
+                return Helpers.ExecuteSqlDr(this, sqlQuery);
             }
             finally
             {
@@ -627,7 +627,7 @@ namespace eWindykator.Dao
                 parms.Add("@ARCHIWALNY", archival ? 1 : 0);
                 parms.Add("@UTWORZYL", creator);
 
-                eWindykator.Dao.Common.Helpers.ExecuteSql(this, sqlQuery, parms);
+                Helpers.ExecuteSql(this, sqlQuery, parms);
             }
             finally
             {
@@ -678,7 +678,7 @@ namespace eWindykator.Dao
                 parms.Add("@ARCHIWALNY", archival ? 1 : 0);
                 parms.Add("@ZMIENIL", modifier);
 
-                eWindykator.Dao.Common.Helpers.ExecuteSql(this, sqlQuery, parms);
+                Helpers.ExecuteSql(this, sqlQuery, parms);
             }
             finally
             {
@@ -727,7 +727,7 @@ namespace eWindykator.Dao
                     "JOIN R3_CONTACTS C ON C.ID = W.ID_KONTRAHENTA " +
                     "WHERE 1=1 {0} ORDER BY C.FULL_NAME ", sqlWhere);
 
-                return eWindykator.Dao.Common.Helpers.ExecuteSqlDT(this, sqlQuery);
+                return Helpers.ExecuteSqlDT(this, sqlQuery);
             }
             finally
             {
@@ -762,7 +762,7 @@ namespace eWindykator.Dao
                     "FROM EW_WYKLUCZENI_KONT_WIND W " +
                     "WHERE W.ID_KONTRAHENTA = {0} ", customerId);
 
-                DataRow dr = eWindykator.Dao.Common.Helpers.ExecuteSqlDr(this, sqlQuery);
+                DataRow dr = Helpers.ExecuteSqlDr(this, sqlQuery);
 
                 if (dr != null)
                     return true;
@@ -799,7 +799,7 @@ namespace eWindykator.Dao
             {
                 string sqlQuery = string.Format("SELECT FIRST 1 ID_KONTRAHENTA FROM EW_WYKLUCZENI_KONT_WIND WHERE ID_KONTRAHENTA = {0}", customerId);
 
-                DataRow dr = eWindykator.Dao.Common.Helpers.ExecuteSqlDr(this, sqlQuery);
+                DataRow dr = Helpers.ExecuteSqlDr(this, sqlQuery);
                 if (dr == null)
                 {
                     sqlQuery = string.Format("INSERT INTO EW_WYKLUCZENI_KONT_WIND " +
@@ -810,7 +810,7 @@ namespace eWindykator.Dao
                     parms.Add("@ID_KONTRAHENTA", customerId);
                     parms.Add("@UTWORZYL", creator);
 
-                    eWindykator.Dao.Common.Helpers.ExecuteSql(this, sqlQuery, parms);
+                    Helpers.ExecuteSql(this, sqlQuery, parms);
                 }
             }
             finally
@@ -846,7 +846,7 @@ namespace eWindykator.Dao
                 SortedList parms = new SortedList();
                 parms.Add("@ID_KONTRAHENTA", customerId);
 
-                eWindykator.Dao.Common.Helpers.ExecuteSql(this, sqlQuery, parms);
+                Helpers.ExecuteSql(this, sqlQuery, parms);
             }
             finally
             {
@@ -1045,7 +1045,7 @@ namespace eWindykator.Dao
                     "ORDER BY 2, 3 DESC ",
                     sqlWhere, sqlDocCode, minAmount.ToString().Replace(",", "."), sqlOR, sqlPaymentKind, sqlWhere2);
 
-                return eWindykator.Dao.Common.Helpers.ExecuteSqlDT(this, sqlQuery);
+                return Helpers.ExecuteSqlDT(this, sqlQuery);
             }
             finally
             {
@@ -1153,7 +1153,7 @@ namespace eWindykator.Dao
                     "ORDER BY S.CONTACT_ID, A.DOCUMENT_DATE DESC ",
                     sqlWhere, minAmount.ToString().Replace(",", "."), sqlOR, sqlAccountancyStatus);
 
-                return eWindykator.Dao.Common.Helpers.ExecuteSqlDT(this, sqlQuery);
+                return Helpers.ExecuteSqlDT(this, sqlQuery);
             }
             finally
             {
@@ -1192,7 +1192,7 @@ namespace eWindykator.Dao
                     "FROM R3_CONTACT_PHONES  WHERE CONTACT_ID = {0} " +
                     "AND TYPE_ID = {1} ", customerId, type);
 
-                DataRow dr = eWindykator.Dao.Common.Helpers.ExecuteSqlDr(this, sqlQuery);
+                DataRow dr = Helpers.ExecuteSqlDr(this, sqlQuery);
                 if ( dr != null)
                     return Convert.ToString(dr["NUMBER"]);
 
@@ -1231,7 +1231,7 @@ namespace eWindykator.Dao
                     "FROM R3_CONTACT_WEB_ADDRESSES  WHERE CONTACT_ID = {0} " +
                     "AND TYPE_ID = {1} ", customerId, type);
 
-                DataRow dr = eWindykator.Dao.Common.Helpers.ExecuteSqlDr(this, sqlQuery);
+                DataRow dr = Helpers.ExecuteSqlDr(this, sqlQuery);
                 if (dr != null)
                     return Convert.ToString(dr["ADDRESS"]);
 
@@ -1271,7 +1271,7 @@ namespace eWindykator.Dao
 
                 string sqlQuery = string.Format("SELECT FIRST 1 ID_KONTRAHENTA FROM EW_KOLEJKA_MONITOW WHERE ID_KONTRAHENTA = {0} AND ID_KROKU_PROCEDURY = {1} AND (CURRENT_DATE - CAST(DATA_UTWORZENIA AS DATE)) = 0 {2} ", customerId, stepId, sqlWhere);
 
-                DataRow dr = eWindykator.Dao.Common.Helpers.ExecuteSqlDr(this, sqlQuery);
+                DataRow dr = Helpers.ExecuteSqlDr(this, sqlQuery);
                 if (dr == null)
                 {
                     sqlQuery = string.Format("INSERT INTO EW_KOLEJKA_MONITOW " +
@@ -1291,7 +1291,7 @@ namespace eWindykator.Dao
                     parms.Add("@UTWORZYL", creator);
                     parms.Add("@ID_KROKU_PROCEDURY", stepId);
 
-                    eWindykator.Dao.Common.Helpers.ExecuteSql(this, sqlQuery, parms);
+                    Helpers.ExecuteSql(this, sqlQuery, parms);
                     return true;
                 }
                 return false;
@@ -1339,7 +1339,7 @@ namespace eWindykator.Dao
                 parms.Add("@UTWORZYL", creator);
                 parms.Add("@ID_KROKU_PROCEDURY", stepId);
 
-                eWindykator.Dao.Common.Helpers.ExecuteSql(this, sqlQuery, parms);
+                Helpers.ExecuteSql(this, sqlQuery, parms);
             }
             finally
             {
@@ -1374,7 +1374,7 @@ namespace eWindykator.Dao
                 SortedList parms = new SortedList();
                 parms.Add("@ID", id);
 
-                eWindykator.Dao.Common.Helpers.ExecuteSql(this, sqlQuery, parms);
+                Helpers.ExecuteSql(this, sqlQuery, parms);
             }
             finally
             {
@@ -1429,7 +1429,7 @@ namespace eWindykator.Dao
                     " JOIN R3_CONTACTS C ON C.ID = M.ID_KONTRAHENTA " +
                     "WHERE M.STATUS_WYSYLKI = 0 {0} {1} ORDER BY C.SHORT_NAME ", sqlWhere, sqlOR);
 
-                return eWindykator.Dao.Common.Helpers.ExecuteSqlDT(this, sqlQuery);
+                return Helpers.ExecuteSqlDT(this, sqlQuery);
             }
             finally
             {
@@ -1496,7 +1496,7 @@ namespace eWindykator.Dao
                     " LEFT JOIN R3_CONTACTS C ON C.ID = M.ID_KONTRAHENTA " +
                     "WHERE 1=1 AND (M.DATA_UTWORZENIA BETWEEN '{0}' AND '{1} 23:59:59') {2} {3} ORDER BY C.SHORT_NAME ", fromDate.ToString("yyyy-MM-dd"), toDate.ToString("yyyy-MM-dd"), sqlWhere, sqlStatuses);
 
-                return eWindykator.Dao.Common.Helpers.ExecuteSqlDT(this, sqlQuery);
+                return Helpers.ExecuteSqlDT(this, sqlQuery);
             }
             finally
             {
@@ -1549,7 +1549,7 @@ namespace eWindykator.Dao
                     "AND (M.DATA_UTWORZENIA BETWEEN '{2}' AND '{3} 23:59:59') ORDER BY B.DATA_UTWORZENIA DESC ",
                     sqlWhere, sqlOR, fromDate.ToString("yyyy-MM-dd"), toDate.ToString("yyyy-MM-dd"));
 
-                return eWindykator.Dao.Common.Helpers.ExecuteSqlDT(this, sqlQuery);
+                return Helpers.ExecuteSqlDT(this, sqlQuery);
             }
             finally
             {
@@ -1596,7 +1596,7 @@ namespace eWindykator.Dao
                     " LEFT JOIN R3_CONTACTS C ON C.ID = M.ID_KONTRAHENTA " +
                     "WHERE B.ID = {0} ", id);
 
-                return eWindykator.Dao.Common.Helpers.ExecuteSqlDr(this, sqlQuery);
+                return Helpers.ExecuteSqlDr(this, sqlQuery);
             }
             finally
             {
@@ -1647,7 +1647,7 @@ namespace eWindykator.Dao
                     " LEFT JOIN EW_BLEDY_WYSYLKI B ON M.ID = B.ID_KOLEJKI_MONITOW " +
                     "WHERE M.ID = {0} ", id);
 
-                return eWindykator.Dao.Common.Helpers.ExecuteSqlDr(this, sqlQuery);
+                return Helpers.ExecuteSqlDr(this, sqlQuery);
             }
             finally
             {
@@ -1695,7 +1695,7 @@ namespace eWindykator.Dao
                     " LEFT JOIN R3_CONTACTS C ON C.ID = M.ID_KONTRAHENTA " +
                     "WHERE M.STATUS_WYSYLKI = 1 {0} ORDER BY M.ID ", sqlWhere);
 
-                return eWindykator.Dao.Common.Helpers.ExecuteSqlDT(this, sqlQuery);
+                return Helpers.ExecuteSqlDT(this, sqlQuery);
             }
             finally
             {
@@ -1734,7 +1734,7 @@ namespace eWindykator.Dao
                     "FROM EW_KROKI_PROCEDURY_WYS " +
                     "WHERE ID_PROCEDURY_WYSYLKI = {0} ", id);
 
-                DataRow dr = eWindykator.Dao.Common.Helpers.ExecuteSqlDr(this, sqlQuery);
+                DataRow dr = Helpers.ExecuteSqlDr(this, sqlQuery);
 
                 if (dr != null)
                     return false;
@@ -1774,7 +1774,7 @@ namespace eWindykator.Dao
                 SortedList parms = new SortedList();
                 parms.Add("@ID", id);
 
-                eWindykator.Dao.Common.Helpers.ExecuteSql(this, sqlQuery, parms);
+                Helpers.ExecuteSql(this, sqlQuery, parms);
             }
             finally
             {
@@ -1808,7 +1808,7 @@ namespace eWindykator.Dao
                     "FIRST 1 ID " +
                     "FROM EW_KOLEJKA_MONITOW  WHERE ID_KROKU_PROCEDURY = {0} ", id);
 
-                DataRow dr = eWindykator.Dao.Common.Helpers.ExecuteSqlDr(this, sqlQuery);
+                DataRow dr = Helpers.ExecuteSqlDr(this, sqlQuery);
 
                 if (dr != null)
                     return false;
@@ -1848,7 +1848,7 @@ namespace eWindykator.Dao
                 SortedList parms = new SortedList();
                 parms.Add("@ID", id);
 
-                eWindykator.Dao.Common.Helpers.ExecuteSql(this, sqlQuery, parms);
+                Helpers.ExecuteSql(this, sqlQuery, parms);
             }
             finally
             {
@@ -1883,7 +1883,7 @@ namespace eWindykator.Dao
                     "FROM EW_KROKI_PROCEDURY_WYS " +
                     "  WHERE ID_SZABLONU = {0} ", id);
 
-                DataRow dr = eWindykator.Dao.Common.Helpers.ExecuteSqlDr(this, sqlQuery);
+                DataRow dr = Helpers.ExecuteSqlDr(this, sqlQuery);
 
                 if (dr != null)
                     return false;
@@ -1923,7 +1923,7 @@ namespace eWindykator.Dao
                 SortedList parms = new SortedList();
                 parms.Add("@ID", id);
 
-                eWindykator.Dao.Common.Helpers.ExecuteSql(this, sqlQuery, parms);
+                Helpers.ExecuteSql(this, sqlQuery, parms);
             }
             finally
             {
