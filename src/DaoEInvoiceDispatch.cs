@@ -361,7 +361,7 @@ namespace eWindykator.Dao
         slParams.Add("@STATUS_WYSYLKI", 1);
         slParams.Add("@DUPLIKAT", 0);
         slParams.Add("@DATA_WYSYLKI", DBNull.Value);
-        slParams.Add("@OPERATOR", (string)creator);
+        slParams.Add("@OPERATOR", creator);
 
         Helpers.ExecuteSql(this, sql, slParams);
       }

@@ -36,7 +36,7 @@ namespace eWindykator.Dao
         {
             M = (long)Math.Pow(2, 30);
 
-            A = (long)1103515245;
+            A = 1103515245;
             C = 12345;
             X = ((seed % M) + M) % M; // ujemne ziarno sprowadzone do [0, M)
         }
