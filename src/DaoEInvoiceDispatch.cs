@@ -128,7 +128,7 @@ namespace eWindykator.Dao
     /// <param name="field"></param>
     /// <param name="keyword"></param>
     /// <returns></returns>
-    public DataTable GetDispatchItems(FbTransaction trans, string field, string keyword, DateTime fromDate, DateTime toDate, int[] statueses)
+    public DataTable GetDispatchItems(FbTransaction trans, string field, string keyword, DateTime fromDate, DateTime toDate, int[] statuses)
     {
       if (trans == null)
       {
@@ -159,10 +159,10 @@ namespace eWindykator.Dao
           toDateCondition = string.Format("AND WF.DATA_UTWORZENIA <= '{0} 23:59:59'", toDate.Date.ToString("yyyy-MM-dd"));
 
         string statusesCondition = "";
-        if (statueses != null && statueses.Length > 0)
+        if (statuses != null && statuses.Length > 0)
         {
           statusesCondition = "AND WF.STATUS_WYSYLKI IN (";
-          foreach (int status in statueses)
+          foreach (int status in statuses)
             statusesCondition += status + ",";
           
           statusesCondition = statusesCondition.TrimEnd(',') + ")";

@@ -380,7 +380,7 @@ namespace eWindykator.Dao
             }
         }
 
-        public void InsertProcedureStep(FbTransaction trans, string name, int procedureId, int dispatchPromptForm, int dispatchPromptFromMode, int dispatchPromptTo,
+        public void InsertProcedureStep(FbTransaction trans, string name, int procedureId, int dispatchPromptFrom, int dispatchPromptFromMode, int dispatchPromptTo,
                                                              int dispatchPromptToMode, decimal minimalAmount, int dispatchChannel, int promptTemplateId, bool archival, string creator)
         {
             if (trans == null)
@@ -407,7 +407,7 @@ namespace eWindykator.Dao
                 SortedList parms = new SortedList();
                 parms.Add("@ID_PROCEDURY_WYSYLKI", procedureId);
                 parms.Add("@NAZWA", name);
-                parms.Add("@WYSYLAJ_MONIT_OD", dispatchPromptForm);
+                parms.Add("@WYSYLAJ_MONIT_OD", dispatchPromptFrom);
                 parms.Add("@WYSYLAJ_MONIT_OD_TRYB", dispatchPromptFromMode);
                 parms.Add("@WYSYLAJ_MONIT_DO", dispatchPromptTo);
                 parms.Add("@WYSYLAJ_MONIT_DO_TRYB", dispatchPromptToMode);
@@ -429,7 +429,7 @@ namespace eWindykator.Dao
             }
         }
 
-        public void UpdateProcedureStep(FbTransaction trans, int id, string name, int procedureId, int dispatchPromptForm, int dispatchPromptFromMode, int dispatchPromptTo,
+        public void UpdateProcedureStep(FbTransaction trans, int id, string name, int procedureId, int dispatchPromptFrom, int dispatchPromptFromMode, int dispatchPromptTo,
                                                              int dispatchPromptToMode, decimal minimalAmount, int dispatchChannel, int promptTemplateId, bool archival, string modifier)
         {
             if (trans == null)
@@ -467,7 +467,7 @@ namespace eWindykator.Dao
                 parms.Add("@ID", id);
                 parms.Add("@ID_PROCEDURY_WYSYLKI", procedureId);
                 parms.Add("@NAZWA", name);
-                parms.Add("@WYSYLAJ_MONIT_OD", dispatchPromptForm);
+                parms.Add("@WYSYLAJ_MONIT_OD", dispatchPromptFrom);
                 parms.Add("@WYSYLAJ_MONIT_OD_TRYB", dispatchPromptFromMode);
                 parms.Add("@WYSYLAJ_MONIT_DO", dispatchPromptTo);
                 parms.Add("@WYSYLAJ_MONIT_DO_TRYB", dispatchPromptToMode);
@@ -1095,9 +1095,9 @@ namespace eWindykator.Dao
                 if (accountancyStatuses != null && accountancyStatuses.Length > 0)
                 {
                     sqlAccountancyStatus = "AND A.ACCOUNT_DOC_STATE IN (";
-                    foreach (string account_code in accountancyStatuses)
+                    foreach (string accountancyStatus in accountancyStatuses)
                     {
-                        sqlAccountancyStatus = sqlAccountancyStatus + "'" + (account_code ?? string.Empty).Replace("'", "''") + "',";
+                        sqlAccountancyStatus = sqlAccountancyStatus + "'" + (accountancyStatus ?? string.Empty).Replace("'", "''") + "',";
                     }
                     sqlAccountancyStatus = sqlAccountancyStatus.TrimEnd(',') + ")";
                 }
